@@ -196,6 +196,26 @@ namespace Observer
 			}
 		}
 
+		/// <summary>
+		/// Hookup DWebBrowser events
+		/// </summary>
+		private void HookWebbrowserEvents()
+		{
+			if (m_WebBrowserEventsHooked)
+			{
+				return;
+			}
+
+			m_WebBrowserEvents = m_WebBrowser;
+			m_WebBrowserEvents.BeforeNavigate2 += new DWebBrowserEvents2_BeforeNavigate2EventHandler(BeforeNavigate2_EventHandler);
+			m_WebBrowserEvents.NavigateComplete2 += new DWebBrowserEvents2_NavigateComplete2EventHandler(NavigateComplete2_EventHandler);
+			m_WebBrowserEvents.DocumentComplete += new DWebBrowserEvents2_DocumentCompleteEventHandler(DocumentComplete_EventHandler);
+			m_WebBrowserEvents.NewWindow3 += new DWebBrowserEvents2_NewWindow3EventHandler(NewWindow3_EventHandler);
+			m_WebBrowserEvents.NavigateError += new DWebBrowserEvents2_NavigateErrorEventHandler(NavigateError_EventHandler);
+			m_WebBrowserEvents.OnQuit += new DWebBrowserEvents2_OnQuitEventHandler(OnQuit);
+			m_WebBrowserEventsHooked = true;
+		}
+
 		private void Receiver_ChangeHomepage(string homePage)
 		{
 			SafeTrace("Receiver_ChangeHomepage: " + homePage);
@@ -539,6 +559,7 @@ namespace Observer
 						if (navUrl != "")
 						{
 							SafeTrace("BeforeNavigate2_EventHandler() Navigate to " + navUrl);
+							goHome = false;
 							object missingValue = Type.Missing;
 							object tmpURL = navUrl;
 							m_WebBrowser.Navigate2(ref tmpURL, ref missingValue, ref missingValue, ref missingValue, ref missingValue);

@@ -1,0 +1,29 @@
+using System.Windows.Forms;
+
+namespace Observer
+{
+	/// <summary>
+	/// Shown while an unlisted page is checked against the allowed sites. Its visibility changes
+	/// run on the thread that created it, as TimerRun hides it from its own thread.
+	/// </summary>
+	public class InfoForm : Form
+	{
+		public InfoForm()
+		{
+			Text = "Observer";
+			Width = 420;
+			Height = 120;
+			StartPosition = FormStartPosition.CenterScreen;
+			Controls.Add(new Label { Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleCenter, Text = "Checking this page against the allowed sites..." });
+			CreateHandle();
+		}
+
+		protected override void SetVisibleCore(bool value)
+		{
+			if (InvokeRequired)
+				Invoke((MethodInvoker)(() => base.SetVisibleCore(value)));
+			else
+				base.SetVisibleCore(value);
+		}
+	}
+}
