@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Observer;
 
 namespace Receiver
@@ -77,7 +78,8 @@ namespace Receiver
 			}
 			connection = client;
 			writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
-			new Thread(() => ReadCommands(client)) { IsBackground = true }.Start();
+			// Read without a thread blocked in the socket, which would keep Mono from exiting.
+			Task.Run(() => ReadCommands(client));
 		}
 
 		public void ReleaseReceiver()
@@ -87,13 +89,13 @@ namespace Receiver
 			connection = null;
 		}
 
-		private void ReadCommands(TcpClient client)
+		private async Task ReadCommands(TcpClient client)
 		{
 			try
 			{
 				StreamReader reader = new StreamReader(client.GetStream());
 				string line;
-				while ((line = reader.ReadLine()) != null)
+				while ((line = await reader.ReadLineAsync()) != null)
 				{
 					string[] command = line.Split('\t');
 					if (command[0] == "GetBHOMode")
