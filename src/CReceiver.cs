@@ -121,13 +121,14 @@ namespace Receiver
 			{
 				case "GoToFrame":
 					bool reset = command[5] == "1";
+					ArrayList frames = frameList.GetArrayList();
 					if (reset)
-						frameList.GetArrayList().Clear();
-					CFrame frame = frameList.GetArrayList().Cast<CFrame>().FirstOrDefault(f => f.GetFrameName() == command[2]);
+						frames.Clear();
+					CFrame frame = frames.Cast<CFrame>().FirstOrDefault(f => f.GetFrameName() == command[2]);
 					if (frame == null)
 					{
 						frame = new CFrame(command[2]);
-						frameList.GetArrayList().Add(frame);
+						frames.Add(frame);
 					}
 					frame.SetFrameUrl(command[1]);
 					GoToFrameEventHandler?.Invoke(command[1], command[2], command[3], command[4], reset);

@@ -86,7 +86,8 @@ namespace SHDocVw
 
 		public void Navigate2(ref object URL, ref object Flags, ref object TargetFrameName, ref object PostData, ref object Headers)
 		{
-			object url = URL, flags = Flags, name = TargetFrameName as string, postData = PostData, headers = Headers;
+			object url = URL, flags = Flags, postData = PostData, headers = Headers;
+			string name = TargetFrameName as string;
 			Run(() =>
 			{
 				waiting.Enqueue(() => Go(url, flags, name, postData, headers));
@@ -98,23 +99,22 @@ namespace SHDocVw
 			});
 		}
 
-		void Go(object url, object flags, object name, object postData, object headers)
+		void Go(object url, object flags, string name, object postData, object headers)
 		{
 			bool cancel = false;
-			object target = this;
-			if (!string.IsNullOrEmpty((string)name))
+			object target = this, targetName = null;
+			if (!string.IsNullOrEmpty(name))
 			{
-				if (!frames.ContainsKey((string)name))
-					frames[(string)name] = new Frame(this, (string)name);
-				target = frames[(string)name];
+				if (!frames.ContainsKey(name))
+					frames[name] = new Frame(this, name);
+				target = frames[name];
+				targetName = name;
 			}
-			else
-				name = null;
 			busy = true;
 			stopped = false;
 			try
 			{
-				BeforeNavigate2?.Invoke(target, ref url, ref flags, ref name, ref postData, ref headers, ref cancel);
+				BeforeNavigate2?.Invoke(target, ref url, ref flags, ref targetName, ref postData, ref headers, ref cancel);
 				if (cancel || stopped)
 					return;
 				if (target == this)
