@@ -3,8 +3,7 @@ using System.Windows.Forms;
 namespace Observer
 {
 	/// <summary>
-	/// Shown while an unlisted page is checked against the allowed sites. Its visibility changes
-	/// run on the thread that created it, as TimerRun hides it from its own thread.
+	/// Shown while an unlisted page is checked against the allowed sites.
 	/// </summary>
 	public class InfoForm : Form
 	{
@@ -16,14 +15,6 @@ namespace Observer
 			StartPosition = FormStartPosition.CenterScreen;
 			Controls.Add(new Label { Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleCenter, Text = "Checking this page against the allowed sites..." });
 			CreateHandle();
-		}
-
-		protected override void SetVisibleCore(bool value)
-		{
-			if (InvokeRequired)
-				Invoke((MethodInvoker)(() => base.SetVisibleCore(value)));
-			else
-				base.SetVisibleCore(value);
 		}
 	}
 }

@@ -153,11 +153,12 @@ namespace Observer
 		{
 			IntPtr pUnk = Marshal.GetIUnknownForObject(m_WebBrowser);
 			ppvSite = new object();
-			IntPtr pvSite = Marshal.GetIUnknownForObject(ppvSite);
+			IntPtr pvSite;
 
-			Marshal.ThrowExceptionForHR(Marshal.QueryInterface(pUnk, ref guid, out pvSite)); // hopefully this will fail...we dont want to support this anyway
+			int hr = Marshal.QueryInterface(pUnk, ref guid, out pvSite);
 
 			Marshal.Release(pUnk);
+			Marshal.ThrowExceptionForHR(hr); // hopefully this will fail...we dont want to support this anyway
 			Marshal.Release(pvSite);
 
 		}
@@ -228,15 +229,19 @@ namespace Observer
 		}
 
 		/// <summary>
-		/// Waits until the browser is idle before stopping it. In non-strict mode the current page
+		/// Waits up to a second for the browser to be idle before stopping it. In non-strict mode the current page
 		/// is reloaded if its URL is longer than ten characters. Otherwise the browser goes to
 		/// about:blank, whose DocumentComplete draws the page for the new mode.
 		/// </summary>
 		private void Receiver_BrowsingModeChanged(bool a_bStrict)
 		{
 			SafeTrace("Receiver_BrowsingModeChanged(" + a_bStrict + ")");
-			while (m_WebBrowser.Busy)
+			int timeout = 100;
+			while (m_WebBrowser.Busy && timeout > 0)
+			{
+				timeout--;
 				System.Threading.Thread.Sleep(10);
+			}
 
 			if (a_bStrict == false && m_WebBrowser.LocationURL != "" && m_WebBrowser.LocationURL.Length > 10)
 			{
@@ -446,8 +451,9 @@ namespace Observer
 
 		/// <summary>
 		/// Runs on its own thread and is aborted by DocumentComplete once the top-level page
-		/// finishes. The finally block runs on timeout or abort alike: it hides the info form and
-		/// shows the browser again. In strict mode it also blanks the page if it is still unlisted.
+		/// finishes. The finally block runs on timeout or abort alike: it hides the info form on
+		/// the thread that created it and shows the browser again. In strict mode it also blanks
+		/// the page if it is still unlisted.
 		/// </summary>
 		private void TimerRun()
 		{
@@ -466,7 +472,7 @@ namespace Observer
 			}
 			finally
 			{
-				nonAllowedPageInfoForm.Hide();
+				nonAllowedPageInfoForm.Invoke(new MethodInvoker(nonAllowedPageInfoForm.Hide));
 				try
 				{
 					m_WebBrowser.Visible = true;
@@ -1041,7 +1047,7 @@ namespace Observer
 
 		private string HTTPEncode(string url)
 		{
-			return "file:///" + System.Web.HttpUtility.UrlDecode(url.Replace('\\', '/'));
+			return "file:///" + Uri.EscapeUriString(url.Replace('\\', '/'));
 		}
 
 		#endregion
