@@ -229,9 +229,9 @@ namespace Observer
 		}
 
 		/// <summary>
-		/// Waits up to a second for the browser to be idle before stopping it. In non-strict mode the current page
-		/// is reloaded if its URL is longer than ten characters. Otherwise the browser goes to
-		/// about:blank, whose DocumentComplete draws the page for the new mode.
+		/// Waits up to a second for the browser to be idle before stopping it. In non-strict mode
+		/// the current page is reloaded if its URL is longer than ten characters. Otherwise the
+		/// browser goes to about:blank, whose DocumentComplete draws the page for the new mode.
 		/// </summary>
 		private void Receiver_BrowsingModeChanged(bool a_bStrict)
 		{
