@@ -142,7 +142,7 @@ namespace Observer
 				{
 					goHome = false;
 					SafeTrace("SetSite: Navigation to currentURL " + currentURL);
-					object myURL = (object)currentURL;
+					object myURL = currentURL;
 					object missingValue = Type.Missing;
 					m_WebBrowser.Navigate2(ref myURL,ref missingValue, ref missingValue, ref missingValue, ref missingValue);
 				}
@@ -246,7 +246,7 @@ namespace Observer
 			if (a_bStrict == false && m_WebBrowser.LocationURL != "" && m_WebBrowser.LocationURL.Length > 10)
 			{
 				object missingValue = Type.Missing;
-				object tmpLocationURL = m_WebBrowser.LocationURL.Clone();
+				object tmpLocationURL = m_WebBrowser.LocationURL;
 				SafeTrace("Receiver_BrowsingModeChanged() Stopping browser");
 				m_WebBrowser.Stop();
 				SafeTrace("Receiver_BrowsingModeChanged() Navigating to " + tmpLocationURL);
@@ -255,7 +255,7 @@ namespace Observer
 			else
 			{
 				object missingValue = Type.Missing;
-				object wantedLocationURL = "about:blank".Clone();
+				object wantedLocationURL = "about:blank";
 				SafeTrace("Receiver_BrowsingModeChanged() Stopping browser");
 				m_WebBrowser.Stop();
 				SafeTrace("Receiver_BrowsingModeChanged() Navigating to " + wantedLocationURL);
@@ -329,9 +329,8 @@ namespace Observer
 				object missingValue = Type.Missing;
 				object myFlags = missingValue;
 
-				object myHeader = aHeader;
 				// Navigate2 expects each header line to end with CRLF.
-				myHeader = myHeader.ToString() + "\r\n";
+				object myHeader = aHeader + "\r\n";
 
 				if (aFramePostData.EndsWith("\0"))
 				{
@@ -340,7 +339,7 @@ namespace Observer
 					aFramePostData = aFramePostData.Remove(aFramePostData.Length - 1, 1);
 				}
 
-				object myPostData = System.Text.Encoding.ASCII.GetBytes(aFramePostData.ToString());
+				object myPostData = System.Text.Encoding.ASCII.GetBytes(aFramePostData);
 
 
 				// "_MyMainFrame_" means the top-level window, so no target frame is passed.
@@ -620,7 +619,6 @@ namespace Observer
 					CFrame frame = (CFrame)frameList[i];
 					frameUrl = frame.GetFrameUrl();
 					frameName = frame.GetFrameName();
-					frame.GetFramepDisp();
 
 					SafeTrace("BeforeNavigate2_EventHandler() Framelist details:");
 					SafeTrace("BeforeNavigate2_EventHandler() URL       : " + frameUrl);
@@ -806,10 +804,6 @@ namespace Observer
 
 			foreach (CFrame tmpFrame in tmpArray)
 			{
-				tmpURL = "";
-				tmpFrameName = "";
-				tmpFramepDisp = null;
-
 				tmpURL = tmpFrame.GetFrameUrl();
 				tmpFrameName = tmpFrame.GetFrameName();
 				tmpFramepDisp = tmpFrame.GetFramepDisp();
@@ -1095,7 +1089,6 @@ namespace Observer
 		public static void Register(Type t)
 		{
 			string clsid = t.GUID.ToString("B");
-			string progid = t.GUID.ToString();
             RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Browser Helper Objects\" + clsid);
 			key.SetValue("NoExplorer", 1, RegistryValueKind.DWord);
 			key.Close();
@@ -1105,7 +1098,6 @@ namespace Observer
 		public static void Unregister(Type t)
 		{
 			string clsid = t.GUID.ToString("B");
-			string progid = t.GUID.ToString();
 			// DeleteSubKey throws if the key does not exist.
 			Microsoft.Win32.Registry.LocalMachine.DeleteSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Browser Helper Objects\" + clsid);
 		}
