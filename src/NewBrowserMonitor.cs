@@ -75,7 +75,7 @@ namespace Observer
 		private string myHomePage = null;
 		#endregion
 
-		#region Deconstructor
+		#region Destructor
 		~NewBrowserMonitor()
 		{
 			SafeTrace("BrowserMonitor Destructor Releasing all resources");
@@ -362,9 +362,9 @@ namespace Observer
 		/// </summary>
 		public void Receiver_SetToolBarEventHandler(int aValue)
 		{
-			int IWebBrowser_ToolBar = m_WebBrowser.ToolBar;
+			int toolBar = m_WebBrowser.ToolBar;
 			// Only 0 or 1 changes the toolbar, and only when it differs from the current state.
-			if ((aValue == 1 && IWebBrowser_ToolBar == 0) || (aValue == 0 && IWebBrowser_ToolBar == 1))
+			if ((aValue == 1 && toolBar == 0) || (aValue == 0 && toolBar == 1))
 			{
 				m_WebBrowser.ToolBar = aValue;
 			}
@@ -393,7 +393,7 @@ namespace Observer
 			SafeTrace("Receiver_GoHomeEventHandler()");
 			object missingValue = Type.Missing;
 
-			SafeTrace("Receiver_GoToFrameEventHandler() Navigating to about:blank");
+			SafeTrace("Receiver_GoHomeEventHandler() Navigating to about:blank");
 			object tmpURL = "about:blank";
 			m_WebBrowser.Navigate2(ref tmpURL, ref missingValue, ref missingValue, ref missingValue, ref missingValue);
 		}
@@ -438,7 +438,7 @@ namespace Observer
 		/// <summary>
 		/// True for any URL containing the lowercase text, anywhere in it.
 		/// </summary>
-		private bool TestIE8ActiveMode(string url)
+		private bool IsStudentBrowserUrl(string url)
 		{
 			if (url.Contains("studentbrowser"))
 			{
@@ -467,7 +467,7 @@ namespace Observer
 			}
 			catch (System.Threading.ThreadAbortException)
 			{
-				SafeTrace("Timerun() Thread aborted");
+				SafeTrace("TimerRun() Thread aborted");
 			}
 			finally
 			{
@@ -506,7 +506,7 @@ namespace Observer
 
 			lock (receiver)
 			{
-				if (TestIE8ActiveMode((string)url))
+				if (IsStudentBrowserUrl((string)url))
 				{
 					string navUrl = "";
 					SafeTrace("BeforeNavigate2_EventHandler() Studentbrowser parameter detected");
@@ -537,7 +537,7 @@ namespace Observer
 
 					if (((string)url).StartsWith("http://studentbrowser"))
 					{
-						SafeTrace("BeforeNavigate2_EventHandler() Go gome");
+						SafeTrace("BeforeNavigate2_EventHandler() Go home");
 						Receiver_GoHomeEventHandler();
 					}
 					else {
@@ -649,7 +649,7 @@ namespace Observer
 			}
 			catch (Exception e)
 			{
-				SafeTrace("BeforeNavigate2_EventHandlers(), " + e.ToString());
+				SafeTrace("BeforeNavigate2_EventHandler(), " + e.ToString());
 			}
 
 			if (receiver.GetFollowMode() == 1)
